@@ -545,7 +545,7 @@ namespace pvector_csharp
                     idx = this.PutGet(buf, idx, ref k, bWrite);
                     idx = this.PutGet(buf, idx, ref v, bWrite);
                     // If a key appears twice, the later value wins.
-                    amap.AddOrUpdate(k, v, (key, val) => val);
+                    amap.AddOrUpdate(k, v, (key, val) => v);
                 }
 
             }
@@ -576,7 +576,7 @@ namespace pvector_csharp
                 {
                     idx = this.PutGet(buf, idx, ref k, bWrite);
                     idx = this.PutGet(buf, idx, ref v, bWrite);
-                    amap.AddOrUpdate(k, v, (key, val) => val);
+                    amap.AddOrUpdate(k, v, (key, val) => v);
                 }
 
             }
@@ -607,7 +607,7 @@ namespace pvector_csharp
                 {
                     idx = this.PutGet(buf, idx, ref k, bWrite);
                     idx = this.PutGet(buf, idx, ref v, bWrite);
-                    amap.AddOrUpdate(k, v, (key, val) => val);
+                    amap.AddOrUpdate(k, v, (key, val) => v);
                 }
 
             }
@@ -638,7 +638,7 @@ namespace pvector_csharp
                 {
                     idx = this.PutGet(buf, idx, ref k, bWrite);
                     idx = this.PutGet(buf, idx, ref v, bWrite);
-                    amap.AddOrUpdate(k, v, (key, val) => val);
+                    amap.AddOrUpdate(k, v, (key, val) => v);
                 }
             }
             return idx;
@@ -669,7 +669,7 @@ namespace pvector_csharp
                 {
                     idx = this.PutGet(buf, idx, ref k, bWrite);
                     PVector v = this.Get(buf, ref idx);
-                    amap.AddOrUpdate(k, v, (key, val) => val);
+                    amap.AddOrUpdate(k, v, (key, val) => v);
                 }
 
             }
