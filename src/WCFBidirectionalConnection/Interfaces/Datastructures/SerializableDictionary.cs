@@ -36,7 +36,10 @@ namespace WCFBidirectionalConnection.Interfaces.Datastructures
             if (wasEmpty)
                 return;
 
-            // Entries sit inside a wrapper element, matching what WriteXml writes.
+            // Entries sit inside a wrapper element, matching what WriteXml writes. An empty wrapper
+            // has no end element of its own.
+            reader.MoveToContent();
+            bool wrapperWasEmpty = reader.IsEmptyElement;
             reader.ReadStartElement("SerializableDictionary");
             while (reader.NodeType != System.Xml.XmlNodeType.EndElement)
             {
@@ -52,6 +55,9 @@ namespace WCFBidirectionalConnection.Interfaces.Datastructures
                 // element.
                 reader.MoveToContent();
             }
+            // Closes the wrapper, then the dictionary's own element.
+            if (!wrapperWasEmpty)
+                reader.ReadEndElement();
             reader.ReadEndElement();
         }
 
