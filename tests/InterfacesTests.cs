@@ -48,6 +48,19 @@ namespace BackEnd.Tests
             return (T)serializer.Deserialize(new StringReader(writer.ToString()));
         }
 
+        /// <summary>
+        /// Writes the settings with DataContractSerializer, using the given resolver, and reads them back.
+        /// </summary>
+        internal static Settings DataContractRoundTrip(Settings settings, DataContractResolver resolver)
+        {
+            DataContractSerializer serializer = new DataContractSerializer(typeof(Settings),
+                new DataContractSerializerSettings { DataContractResolver = resolver });
+            MemoryStream stream = new MemoryStream();
+            serializer.WriteObject(stream, settings);
+            stream.Position = 0;
+            return (Settings)serializer.ReadObject(stream);
+        }
+
         [Fact]
         public void BindableBaseDefaultsNotifiesAndSerializesOnlyTheSetValues()
         {
@@ -65,11 +78,7 @@ namespace BackEnd.Tests
             s.Scratch = 1.5;
             Assert.Equal(new[] { "Count", "Name", "Scratch" }, changed);
 
-            DataContractSerializer serializer = new DataContractSerializer(typeof(Settings));
-            MemoryStream stream = new MemoryStream();
-            serializer.WriteObject(stream, s);
-            stream.Position = 0;
-            Settings back = (Settings)serializer.ReadObject(stream);
+            Settings back = DataContractRoundTrip(s, null);
 
             Assert.Equal(3, back.Count);
             Assert.Equal("a", back.Name);
@@ -161,12 +170,7 @@ namespace BackEnd.Tests
         /// </summary>
         private static object RoundTrip(object payload)
         {
-            DataContractSerializer serializer = new DataContractSerializer(typeof(Settings),
-                new DataContractSerializerSettings { DataContractResolver = ManualDataContractResolver.Instance });
-            MemoryStream stream = new MemoryStream();
-            serializer.WriteObject(stream, new Settings { Payload = payload });
-            stream.Position = 0;
-            return ((Settings)serializer.ReadObject(stream)).Payload;
+            return InterfacesTests.DataContractRoundTrip(new Settings { Payload = payload }, ManualDataContractResolver.Instance).Payload;
         }
 
         [Fact]
