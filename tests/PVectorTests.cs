@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using pvector_csharp;
 using Xunit;
@@ -178,6 +179,18 @@ namespace BackEnd.Tests
             Assert.Same(p, PVectorUtils.AddDoubles(p, "x=4"));
             Assert.Equal(4, p.GetDouble("x"));
             Assert.Equal(-2, p.GetDouble("y"));
+
+            // A decimal comma culture must not change how "1.5" reads.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(1.5, PVectorUtils.AddDoubles(p, "x=1.5").GetDouble("x"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -915,7 +916,7 @@ namespace pvector_csharp
                 if(kv.Length == 2)
                 {
                     String key = kv[0];
-                    double val = Convert.ToDouble(kv[1]);
+                    double val = Convert.ToDouble(kv[1], CultureInfo.InvariantCulture);
                     p.SetDouble(key, val);
                 }
             }
