@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.ServiceModel.Description;
 using System.Xml.Serialization;
@@ -61,9 +62,20 @@ namespace BackEnd.Tests
             return (Settings)serializer.ReadObject(stream);
         }
 
+        /// <summary>
+        /// Reads Count in code that the JIT optimizes at once, with the getter inlined.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveOptimization)]
+        private static string ReadCountInlined(Settings settings)
+        {
+            return settings.Count.ToString();
+        }
+
         [Fact]
         public void BindableBaseDefaultsNotifiesAndSerializesOnlyTheSetValues()
         {
+            Assert.Equal("0", ReadCountInlined(new Settings()));
+
             Settings s = new Settings();
             List<string> changed = new List<string>();
             s.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);

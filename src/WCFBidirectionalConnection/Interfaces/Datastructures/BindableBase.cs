@@ -61,10 +61,11 @@ namespace WCFBidirectionalConnection.Interfaces.Datastructures
             if (data.TryGetValue(propertyName, out value))
                 return value;
 
-            // The property type is found from the call stack here because the untyped getter has
-            // no type argument; this only works when called from a property getter through Get or
-            // GetPrivate.
-            var type = GetDynamicCallerType();
+            // The untyped getter has no type argument, so the type is that of the property with
+            // this name. The call stack is only asked when no such property is found, as an
+            // inlined getter leaves no frame of its own there.
+            var type = GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .FirstOrDefault(p => p.Name == propertyName)?.PropertyType ?? GetDynamicCallerType();
             var defaultValue = GetDefaultValue(type);
 
             data[propertyName] = defaultValue;
