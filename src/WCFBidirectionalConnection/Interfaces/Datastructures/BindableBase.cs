@@ -62,8 +62,8 @@ namespace WCFBidirectionalConnection.Interfaces.Datastructures
                 return value;
 
             // The untyped getter has no type argument, so the type is that of the property with
-            // this name. The call stack is only asked when no such property is found, as an
-            // inlined getter leaves no frame of its own there.
+            // this name: a getter that the JIT inlined leaves no frame of its own on the call
+            // stack. The stack is asked only when no property has this name.
             var type = GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .FirstOrDefault(p => p.Name == propertyName)?.PropertyType ?? GetDynamicCallerType();
             var defaultValue = GetDefaultValue(type);
