@@ -114,10 +114,10 @@ namespace WCFBidirectionalConnection.Interfaces
         {
             foreach (Type type in availableTypes)
             {
-                // The key is Namespace.Name, so nested types or generic types with the same name
-                // collide, and the last one added wins. For a type with no namespace, the key
-                // starts with ".".
-                string ns = type.Namespace + "." + type.Name;
+                // The key is the type's full name with its declaring types and type arguments, so
+                // nested types and closed generic types of the same name stay apart. For a type
+                // with no namespace, the key starts with ".".
+                string ns = type.Namespace == null ? "." + type : type.ToString();
 
                 typesByNamespace[ns] = type;
                 typesByType[type] = ns;
