@@ -57,7 +57,7 @@ namespace WCFBidirectionalConnection.Interfaces.Datastructures
             object value;
 
             // A missing key is filled with the default of the property type and stored, so later
-            // reads of the same name skip the stack walk.
+            // reads of the same name skip finding that type.
             if (data.TryGetValue(propertyName, out value))
                 return value;
 
