@@ -56,8 +56,7 @@ namespace pvector_csharp
         //Clone lile CopyConstructor
         public PVector Clone()
         {
-            PVector rc = new PVector(this);
-            return rc;
+            return new PVector(this);
         }
 
         public void RemoveDouble(String x)
@@ -67,24 +66,21 @@ namespace pvector_csharp
             // never throws.
             if (this.mapDouble.ContainsKey(x))
             {
-                double c;
-                this.mapDouble.TryRemove(x, out c);
+                this.mapDouble.TryRemove(x, out _);
             }
         }
         public void RemoveLong(String x)
         {
             if (this.mapLong.ContainsKey(x))
             {
-                long c;
-                this.mapLong.TryRemove(x, out c);
+                this.mapLong.TryRemove(x, out _);
             }
         }
         public void RemoveString(String x)
         {
             if (this.mapString.ContainsKey(x))
             {
-                string c;
-                this.mapString.TryRemove(x, out c);
+                this.mapString.TryRemove(x, out _);
             }
 
         }
@@ -92,16 +88,14 @@ namespace pvector_csharp
         {
             if (this.mapBool.ContainsKey(x))
             {
-                bool c;
-                this.mapBool.TryRemove(x, out c);
+                this.mapBool.TryRemove(x, out _);
             }
         }
         public void RemovePV(String x)
         {
             if (this.mapPV.ContainsKey(x))
             {
-                PVector c;
-                this.mapPV.TryRemove(x, out c);
+                this.mapPV.TryRemove(x, out _);
             }
         }
         /// <summary>
@@ -196,23 +190,23 @@ namespace pvector_csharp
             string s = "";
             foreach (KeyValuePair<String, double> p in this.mapDouble)
             {
-                s += string.Format("{0}={1}, ", p.Key.ToString(), p.Value.ToString());
+                s += string.Format("{0}={1}, ", p.Key, p.Value.ToString());
             }
             foreach (KeyValuePair<String, long> p in this.mapLong)
             {
-                s += string.Format("{0}={1}, ", p.Key.ToString(), p.Value.ToString());
+                s += string.Format("{0}={1}, ", p.Key, p.Value.ToString());
             }
             foreach (KeyValuePair<String, bool> p in this.mapBool)
             {
-                s += string.Format("{0}={1}, ", p.Key.ToString(), (p.Value ? "yes":"no"));
+                s += string.Format("{0}={1}, ", p.Key, (p.Value ? "yes":"no"));
             }
             foreach (KeyValuePair<String, string> p in this.mapString)
             {
-                s += string.Format("{0}=\"{1}\", ", p.Key.ToString(), p.Value.ToString());
+                s += string.Format("{0}=\"{1}\", ", p.Key, p.Value.ToString());
             }
             foreach (KeyValuePair<String, PVector> p in this.mapPV)
             {
-                s += string.Format("{0}=\"{1}\", ", p.Key.ToString(), p.Value.ToString());
+                s += string.Format("{0}=\"{1}\", ", p.Key, p.Value.ToString());
             }
 
 
@@ -230,8 +224,7 @@ namespace pvector_csharp
         {
             // If arr is not a byte[], the as-cast produces null, and deserialization then fails
             // with an exception.
-            byte[] buf = arr as byte[];
-            DeserializeFromBYTEarray(buf);
+            DeserializeFromBYTEarray(arr as byte[]);
         }
 
         //GROUP of serialization methods to send PVector across WCF/.Net Remoting boundaries
@@ -240,10 +233,8 @@ namespace pvector_csharp
             // The buffer is sized exactly before writing. SizeOf and Put must agree on the layout,
             // or Put will run past the end of the array. Concurrent writes between sizing and
             // writing can also overflow it.
-            int sizeOfBuffer = SizeOf(this);
-            byte[] buf = new byte[sizeOfBuffer];
-            int nMaxIndxWrite = 0;
-            nMaxIndxWrite = Put(buf, nMaxIndxWrite, this);
+            byte[] buf = new byte[SizeOf(this)];
+            Put(buf, 0, this);
             return buf;
         }
 
@@ -430,7 +421,7 @@ namespace pvector_csharp
             }
 
             // Any nonzero byte decodes as true, but only 1 is ever written.
-            v = (buf[idx++] > 0) ? true : false;
+            v = buf[idx++] > 0;
             return idx;
         }
 
@@ -472,7 +463,7 @@ namespace pvector_csharp
             }
 
             DoubleStringyfi b = default(DoubleStringyfi);
-            b.x = (double)0;
+            b.x = 0;
             b.y0 = buf[idx++];
             b.y1 = buf[idx++];
             b.y2 = buf[idx++];
@@ -856,32 +847,24 @@ namespace pvector_csharp
         /// </summary>
         public bool IsEqualByValues(PVector p)
         {
-            bool tmp=false;
+            if (!IsEqualByValues(this.mapBool, p.mapBool))
+            {
+                return false;
+            }
+            if (!IsEqualByValues(this.mapLong, p.mapLong))
+            {
+                return false;
+            }
+            if (!IsEqualByValues(this.mapDouble, p.mapDouble))
+            {
+                return false;
+            }
+            if (!IsEqualByValues(this.mapString, p.mapString))
+            {
+                return false;
+            }
 
-            tmp = IsEqualByValues(this.mapBool, p.mapBool);
-            if(!tmp)
-            {
-                return tmp;
-            }
-                
-            tmp = IsEqualByValues(this.mapLong, p.mapLong);
-            if (!tmp)
-            {
-                return tmp;
-            }
-            tmp = IsEqualByValues(this.mapDouble, p.mapDouble);
-            if (!tmp)
-            {
-                return tmp;
-            }
-            tmp = IsEqualByValues(this.mapString, p.mapString);
-            if (!tmp)
-            {
-                return tmp;
-            }
-            tmp = IsEqualByValuesPVectorMap(this.mapPV, p.mapPV);
-
-            return tmp;
+            return IsEqualByValuesPVectorMap(this.mapPV, p.mapPV);
         }
     }
 
