@@ -260,13 +260,13 @@ namespace pvector_csharp
             // The maps must be read back in the same order Put writes them: double, long, bool,
             // string, then PVector. Entries are merged into the existing maps, so existing keys
             // are kept unless overwritten.
-            int nMaxIndxWrite = 0;
+            int idx = 0;
 
-            nMaxIndxWrite = PutGet(buf, nMaxIndxWrite, ref mapDouble, false);
-            nMaxIndxWrite = PutGet(buf, nMaxIndxWrite, ref mapLong, false);
-            nMaxIndxWrite = PutGet(buf, nMaxIndxWrite, ref mapBool, false);
-            nMaxIndxWrite = PutGet(buf, nMaxIndxWrite, ref mapString, false);
-            nMaxIndxWrite = PutGet(buf, nMaxIndxWrite, ref mapPV, false);
+            idx = PutGet(buf, idx, ref mapDouble, false);
+            idx = PutGet(buf, idx, ref mapLong, false);
+            idx = PutGet(buf, idx, ref mapBool, false);
+            idx = PutGet(buf, idx, ref mapString, false);
+            idx = PutGet(buf, idx, ref mapPV, false);
         }
 
 
