@@ -90,8 +90,7 @@ namespace WCFBidirectionalConnection.Interfaces.Datastructures
             if (data.TryGetValue(propertyName, out value))
                 return (T)value;
 
-            var type = typeof(T);
-            var defaultValue = (T)GetDefaultValue(type);
+            var defaultValue = (T)GetDefaultValue(typeof(T));
 
             data[propertyName] = defaultValue;
             return defaultValue;
@@ -122,8 +121,7 @@ namespace WCFBidirectionalConnection.Interfaces.Datastructures
             if (!type.IsValueType)
                 return null;
 
-            var value = Activator.CreateInstance(type);
-            return value;
+            return Activator.CreateInstance(type);
         }
 
         protected bool Set<T>(
