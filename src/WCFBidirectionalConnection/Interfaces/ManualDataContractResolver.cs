@@ -98,7 +98,7 @@ namespace WCFBidirectionalConnection.Interfaces
         private void ConstructTypeMap()
         {
             //collect all types defined in registered assemblies which are flagged with a previously registered attribute
-            IEnumerable<System.Type> collTypes = assemblies.SelectMany(y => y.GetTypes().Where(x => attributes.Any(z => x.GetCustomAttributes(z.GetType(), true).Any())));
+            IEnumerable<System.Type> collTypes = assemblies.SelectMany(assembly => assembly.GetTypes().Where(type => attributes.Any(attribute => type.GetCustomAttributes(attribute.GetType(), true).Any())));
 
             // Explicitly registered types are added after the attribute-discovered ones, so for
             // the same name they overwrite the earlier mapping.
